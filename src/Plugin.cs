@@ -713,7 +713,7 @@ public class Plugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
     }
 
     [HarmonyPatch(typeof(EnemyParent), nameof(EnemyParent.Spawn))]
