@@ -250,7 +250,6 @@ public sealed class PluginTests : IDisposable
 
         Freeze(2f);
         Assert.Equal("04:58", Labels().Last());
-        duck.DespawnedTimer = frozen;
         Freeze(0.5f);
         Assert.Equal("--:--", Labels().Last());
 
