@@ -772,8 +772,8 @@ public class Plugin : BaseUnityPlugin
             // Damage from an object counts as the player's if a player last grabbed it or a driver
             // is seated in it as a vehicle.
             bool fromPlayer = obj &&
-                              ((bool)(LastGrabberField?.GetValue(obj) as PlayerAvatar) ||
-                               (bool)ItemVehicle.GetSeatedDriverForPhysObject(obj));
+                              ((LastGrabberField?.GetValue(obj) as PlayerAvatar) ||
+                               ItemVehicle.GetSeatedDriverForPhysObject(obj));
             ApplyDamage(health, damage, direction, fromPlayer);
         }
 
