@@ -884,7 +884,7 @@ public class Plugin : BaseUnityPlugin
         private static float GetRespawnMultiplier(EnemyDirector director, EnemyParent enemy)
         {
             float original = (float)DecreaseMultiplierField!.GetValue(director);
-            double scale = ReductionScale.Value;
+            float scale = ReductionScale.Value;
             // Scale 1 and above, kills not made by a player, clients, rounds with every extraction
             // done, and directors with no recorded decreases all keep the game's own multiplier.
             if (scale < 0 || scale >= 1 || !PlayerKills.TryGetValue(enemy, out _) || !CanAdjustRespawn() ||
@@ -923,7 +923,7 @@ public class Plugin : BaseUnityPlugin
     {
         private static void ApplyScaledDecrease(EnemyParent enemy, float seconds)
         {
-            double scale = NoiseReductionScale.Value;
+            float scale = NoiseReductionScale.Value;
             // Non-player kills, clients and scale 1 and above get the full decrease. Scale 0 skips
             // the call entirely, so noise never shortens the wait. Example: 10 s at scale 0.5
             // becomes 5 s.
@@ -933,7 +933,7 @@ public class Plugin : BaseUnityPlugin
             }
             else if (scale > 0)
             {
-                enemy.DisableDecrease(seconds * (float)scale);
+                enemy.DisableDecrease(seconds * scale);
             }
         }
 
