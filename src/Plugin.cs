@@ -283,7 +283,7 @@ public class Plugin : BaseUnityPlugin
     /// first key in the [General] section and skips comment lines. It returns null if the file or
     /// key is missing.
     /// </summary>
-    private string ReadLegacy(string key)
+    private string? ReadLegacy(string key)
     {
         if (!System.IO.File.Exists(Config.ConfigFilePath))
         {
@@ -326,7 +326,7 @@ public class Plugin : BaseUnityPlugin
         // both are clamped to the range.
         float scale = LegacyFloat("리젠 가속 비율 (0: 가속 없음 / 1: 기본 가속)",
             LegacyFloat("ReductionScale", 0.5f, 0f, 1f), 0f, 1f);
-        string mode = ReadLegacy("Mode");
+        string? mode = ReadLegacy("Mode");
         // A legacy Mode setting overrides both scale keys.
         if (mode == "KeepInitial")
         {
